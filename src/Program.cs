@@ -31,6 +31,7 @@ namespace MonitorTuSam.NetConsoleApp {
         if (EarlyFail()) return;
         var thisRobot = new RobotInfo(Config.RobotConfigPath(), Config.RobotExePath(), Config.RobotProcessName());
         thisMonitor.Build(thisRobot);
+        thisMonitor.CheckBotLicense();
 
         Loguear($"Monitoreando el bot {thisMonitor.TerminalDescription}");
 
@@ -215,7 +216,7 @@ namespace MonitorTuSam.NetConsoleApp {
     }
 
     private string UpdaterPath() {
-      var MonitorPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase).Replace("file:\\", "");
+      var MonitorPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
       return Path.Combine(MonitorPath, "Versioning.NetConsoleApp.exe");
     }
 
@@ -275,7 +276,7 @@ namespace MonitorTuSam.NetConsoleApp {
         if (latest == null) { Log("Latest NULL"); return; }
         if (AsVersion(latest.VersionNumber) > AsVersion(currentVersion)) {
           Loguear("Se encontró una versión posterior. Se procede a descargar.");
-          var currentDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase).Replace("file:\\", "");
+          var currentDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
           GeneralUtil.RunProcess(UpdaterPath(), "-proc \"TuSamPlugins\" -path \"" + currentDir + "\"");
         } else {
           Loguear("No se encontraron actualizaciones para TuSamPlugins. La última versión publicada es: " + latest.VersionNumber);
