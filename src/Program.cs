@@ -125,7 +125,7 @@ namespace MonitorTuSam.NetConsoleApp {
       var pointlessIp = NetUtil.GetLocalIp().Split('.').Select(x => x.PadLeft(3, '0'));
       var idfromIp = string.Join(".", pointlessIp).Replace(".", "");
       Log("PointlessIp: " + idfromIp);
-      return long.TryParse(idfromIp, out long num) ? num : (long?)null;
+      return long.TryParse(idfromIp, out long num) ? num : null;
     }
 
     /// <summary>
@@ -180,11 +180,11 @@ namespace MonitorTuSam.NetConsoleApp {
         Loguear("No se encontró el proceso con nombre " + Robot.ProcessName + " en memoria.");
         return true;
       }
-      if (simstat.ShouldBeWorkingButHasNoRecentPing((long)IdleTolerance)) {
+      if (simstat.ShouldBeWorkingButHasNoRecentPing(IdleTolerance)) {
         Loguear("El último ping del bot está fuera del tiempo aceptable.");
         return true;
       }
-      if (simstat.IsIdleButOutOfTolerance((long)IdleTolerance)) {
+      if (simstat.IsIdleButOutOfTolerance(IdleTolerance)) {
         Loguear("El robot estaba en IdPingType 1 pero el último ping estaba fuera del tiempo de tolerancia.");
         return true;
       }
