@@ -116,7 +116,7 @@ namespace MonitorTuSam.NetConsoleApp {
       ResolveIdleTolerance();
 
       // TLS 1.2 (3072), TLS 1.1 (768) y TLS 1.0
-      ServicePointManager.SecurityProtocol = (SecurityProtocolType)3072 | (SecurityProtocolType)768 | SecurityProtocolType.Tls;
+      ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls;
       System.Net.ServicePointManager.ServerCertificateValidationCallback += (sender, cert, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
     }
 
