@@ -168,8 +168,7 @@ namespace MonitorTuSam.NetConsoleApp {
     }
 
     private void ResolveIdleTolerance() {
-      var BothidleToleranceSuccess = int.TryParse(ConfigurationManager.AppSettings["IdleTolerance"], out var localIdleTolerance);
-      IdleTolerance = BothidleToleranceSuccess ? localIdleTolerance : Database.GetIdleTimeout();
+      IdleTolerance = int.TryParse(ConfigurationManager.AppSettings["IdleTolerance"], out var localIdleTolerance) ? localIdleTolerance : Database.GetIdleTimeout();
     }
 
     public bool BotBroken() {
